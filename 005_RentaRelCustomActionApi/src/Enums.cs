@@ -1,0 +1,30 @@
+using System;
+
+namespace RentaRel.CustomActionApi
+{
+    public enum MessageType
+    {
+        Error = 0,
+        Warning = 1,
+        Information = 2,
+        Success = 3,
+    }
+
+    public enum OutputType
+    {
+        StandardOut = 0,
+        StandardErr = 1,
+    }
+
+    /// <summary>
+    /// The numbers differ from ArgQuoteType, so CommandLineBuilder converts by name.
+    /// </summary>
+    public enum Quoting
+    {
+        None = 0,
+        AutoDouble = 1,
+        AutoSingle = 2,
+        Double = 3,
+        Single = 4,
+    }
+}
