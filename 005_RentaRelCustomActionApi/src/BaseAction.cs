@@ -224,6 +224,19 @@ namespace RentaRel.CustomActionApi
             Properties.PropertyAsVariant[propertyName] = value;
         }
 
+        /// <summary>
+        /// The name the host shows for the property, or the property name itself when the host gives
+        /// no alias.
+        /// </summary>
+        protected string GetPropertyAlias(string propertyName)
+        {
+            int index = Properties.IndexOf(propertyName);
+            IProperty property = index > -1 ? Properties.Items[index] as IProperty : null;
+            if (property == null || string.IsNullOrEmpty(property.Alias))
+                return propertyName;
+            return property.Alias;
+        }
+
         protected string ExpandProperty(string propertyName)
         {
             return ExpandProperty(propertyName, false);
@@ -335,6 +348,18 @@ namespace RentaRel.CustomActionApi
         protected IPropertySet[] GetPropertySets()
         {
             return GetPropertySets(string.Empty);
+        }
+
+        /// <summary>
+        /// Types is passed to the host as given; an empty string asks for every property set.
+        /// </summary>
+        protected IPropertySet[] GetPropertySets(string types)
+        {
+            List<IPropertySet> propertySets = new List<IPropertySet>();
+            IPropertySetList propertySetList = PropertySetService.GetPropertySetList(types);
+            for (int i = 0; i < propertySetList.Count; i++)
+                propertySets.Add(propertySetList[i]);
+            return propertySets.ToArray();
         }
 
         protected IPropertySet GetPropertySet(string name)

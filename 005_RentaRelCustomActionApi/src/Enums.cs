@@ -8,6 +8,21 @@ namespace RentaRel.CustomActionApi
         Warning = 1,
         Information = 2,
         Success = 3,
+        /// <summary>
+        /// Detailed output, sent to the host as debug messages.
+        /// </summary>
+        Verbose = 4,
+
+        // The actions use these names for the same members.
+        mtError = Error,
+        mtWarning = Warning,
+        mtInformation = Information,
+        Info = Information,
+        Notification = Information,
+        Status = Success,
+        Complete = Success,
+        Detail = Verbose,
+        mtDetail = Verbose,
     }
 
     public enum OutputType
