@@ -114,6 +114,8 @@ EOF
     wait_port 2990 proftpd
     wait_port 2222 sshd
     wait_port 4566 moto
+    # The bucket the README's S3 example uploads to.
+    curl -sf -X PUT http://127.0.0.1:4566/rentarel > /dev/null
 }
 
 case "${1:-start}" in

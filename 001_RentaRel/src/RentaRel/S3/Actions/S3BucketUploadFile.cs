@@ -176,22 +176,23 @@ namespace RentaRel.S3.Actions
 
 							// Only one page of the listing is read; an upload beyond the first
 							// page is reported as not found.
-							var listResult = client.ListMultipartUploads(listRequest);
+							var listResult = AsyncHelper.RunSync(() => client.ListMultipartUploadsAsync(listRequest));
 
 							// Matches on key alone and takes the first hit, so with several
 							// unfinished uploads to the same key the one aborted may not be this
 							// run's.
-							var upload = listResult.MultipartUploads.FirstOrDefault(x => x.Key == request.Key);
+							var upload = listResult.MultipartUploads?.FirstOrDefault(x => x.Key == request.Key);
+							bool aborted = false;
 
 							if (upload != null)
 							{
 								SendMessage("Upload found stopping upload...", MessageType.Info);
-								var abortResult = client.AbortMultipartUpload(new AbortMultipartUploadRequest()
+								var abortResult = AsyncHelper.RunSync(() => client.AbortMultipartUploadAsync(new AbortMultipartUploadRequest()
 								{
 									BucketName = request.BucketName,
 									Key = upload.Key,
 									UploadId = upload.UploadId
-								});
+								}));
 
 								if (abortResult.HttpStatusCode != System.Net.HttpStatusCode.NotFound)
 								{
@@ -200,6 +201,7 @@ namespace RentaRel.S3.Actions
 											request.FilePath, request.BucketName, sRegion), MessageType.Error);
 
 									SendMessage("Upload was aborted by user.", MessageType.Error);
+									aborted = true;
 								}
 							}
 							else
@@ -207,8 +209,8 @@ namespace RentaRel.S3.Actions
 								SendMessage("Upload was not found.", MessageType.Error);
 							}
 
-
-							SendMessage(
+							if (!aborted)
+								SendMessage(
 								string.Format("Upload of [{0}] to bucket [{1}] in region [{2}] failed to abort.",
 									request.FilePath, request.BucketName, sRegion), MessageType.Error);
 						}
