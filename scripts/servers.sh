@@ -31,7 +31,9 @@ start() {
     id rentarel >/dev/null 2>&1 || useradd -M -d "$S/home" -s /bin/sh rentarel
     usermod -d "$S/home" rentarel >/dev/null 2>&1 || true
     echo 'rentarel:rentarel-secret' | chpasswd
-    chown rentarel:rentarel "$S/ftp" "$S/home"
+    # The file the README's examples copy and download.
+    echo "Hello from the RentaRel test servers" | tee "$S/ftp/hello.txt" > "$S/home/hello.txt"
+    chown rentarel:rentarel "$S/ftp" "$S/home" "$S/ftp/hello.txt" "$S/home/hello.txt"
     uid=$(id -u rentarel) gid=$(id -g rentarel)
 
     # FTPS: a self-signed certificate for 127.0.0.1 and a virtual user mapped onto rentarel.

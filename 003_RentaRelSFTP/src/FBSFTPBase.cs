@@ -1,5 +1,4 @@
 using System;
-using SBUtils;
 using SBSftpCommon;
 using RentaRel.CustomActionApi;
 using RentaRel.CustomActionApi.Interop;

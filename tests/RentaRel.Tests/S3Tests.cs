@@ -63,8 +63,8 @@ namespace RentaRel.Tests
                 await uploaded.ResponseStream.CopyToAsync(bytes);
                 Assert.Equal(File.ReadAllBytes(file), bytes.ToArray());
             }
-            GetACLResponse acl = await Client.GetACLAsync(new GetACLRequest { BucketName = _bucket, Key = "up/file.bin" });
-            Assert.Contains(acl.AccessControlList.Grants, g => g.Grantee.URI == "http://acs.amazonaws.com/groups/global/AllUsers" && g.Permission == S3Permission.READ);
+            GetObjectAclResponse acl = await Client.GetObjectAclAsync(new GetObjectAclRequest { BucketName = _bucket, Key = "up/file.bin" });
+            Assert.Contains(acl.Grants, g => g.Grantee.URI == "http://acs.amazonaws.com/groups/global/AllUsers" && g.Permission == S3Permission.READ);
         }
 
         [Fact]
