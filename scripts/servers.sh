@@ -1,7 +1,8 @@
 #!/usr/bin/env bash
 # Starts (or stops) the servers the tests and the README's examples use, on 127.0.0.1 only:
 #   S3    moto_server                         port 4566
-#   FTPS  ProFTPD, explicit TLS 2121, implicit TLS 2990, virtual user rentarel / rentarel-secret
+#   FTPS  ProFTPD, explicit TLS 2121, implicit TLS 2990, virtual user rentarel / rentarel-secret,
+#         with SITE CPFR/CPTO (mod_copy) and, on 2121 only, XCRC/XMD5/XSHA1 (mod_digest)
 #   SFTP  OpenSSH sshd                        port 2222, user rentarel / rentarel-secret or key id_ed25519
 # Everything they keep (certificate, keys, configs, the FTP root, the SFTP user's home) lives in
 # $RENTAREL_SERVERS (/tmp/rentarel-servers). Needs root: it adds the system user rentarel for sshd.
@@ -11,7 +12,11 @@ S=${RENTAREL_SERVERS:-/tmp/rentarel-servers}
 
 stop() {
     for pid in "$S"/*.pid; do
-        [ -f "$pid" ] && kill "$(cat "$pid")" 2>/dev/null || true
+        [ -f "$pid" ] || continue
+        p=$(cat "$pid")
+        kill "$p" 2>/dev/null || true
+        # Wait until it has let go of its port, or the next start cannot take it.
+        for _ in $(seq 50); do kill -0 "$p" 2>/dev/null || break; sleep 0.1; done
         rm -f "$pid"
     done
 }
@@ -49,7 +54,6 @@ start() {
   TLSVerifyClient off
   TLSRequired off
   TLSLog $S/tls.log
-  DigestEngine on
   AuthUserFile $S/ftpd.passwd
   AuthOrder mod_auth_file.c
   RequireValidShell off
@@ -61,6 +65,7 @@ start() {
 ModulePath /usr/lib/proftpd
 LoadModule mod_tls.c
 LoadModule mod_digest.c
+LoadModule mod_copy.c
 ServerName "RentaRel test FTPS"
 ServerType standalone
 DefaultAddress 127.0.0.1
@@ -77,6 +82,8 @@ SystemLog $S/proftpd.log
 $tls
 <VirtualHost 127.0.0.1>
   Port 2990
+  # The implicit-TLS server offers no checksums, as some servers don't.
+  DigestEngine off
   TLSOptions UseImplicitSSL NoSessionReuseRequired
   $tls
 </VirtualHost>

@@ -210,7 +210,7 @@ namespace RentaRel.FTPS.Actions
                 SendMessage(
                     String.Format("A fatal {0} side SSL error occured: {1}",
                         e.Remote ? "Server" : "Client",
-                        FTPSErrorCodeHelper.GetSSLErrorReason(e.ErrorCode)),
+                        FtpsErrorCodeHelper.GetSslErrorReason(e.ErrorCode)),
                     MessageType.mtError);
                 return;
             }
@@ -220,7 +220,7 @@ namespace RentaRel.FTPS.Actions
                 SendMessage(
                     String.Format("A non-fatal {0} side SSL error occured: {1}",
                         e.Remote ? "Server" : "Client",
-                        FTPSErrorCodeHelper.GetSSLErrorReason(e.ErrorCode)),
+                        FtpsErrorCodeHelper.GetSslErrorReason(e.ErrorCode)),
                     MessageType.mtWarning);
             }
         }

@@ -30,7 +30,7 @@ namespace RentaRel.FTPS.Actions
         /// Returns true when already connected or when the reconnect succeeds; any reconnect
         /// exception is logged and gives false.
         /// </summary>
-        public override bool OnExecute(RentaRel.FTPS.Utilities.FTPSObject ConnectionObject)
+        public override bool OnExecute(FTPSObject ConnectionObject)
         {
             SendMessage("Checking if connected...");
 

@@ -745,11 +745,11 @@ namespace RentaRel.FTPS.Actions
             if (e.Fatal)
                 SendMessage(String.Format("A fatal {0} side SSL error occured: {1}",
                     e.Remote ? Property_Server : "Client",
-                    FTPSErrorCodeHelper.GetSSLErrorReason(e.ErrorCode)), MessageType.Error);
+                    FtpsErrorCodeHelper.GetSslErrorReason(e.ErrorCode)), MessageType.Error);
             else if (LogNonFatalSSLError)
                 SendMessage(String.Format("A non-fatal {0} side SSL error occured: {1}",
                     e.Remote ? Property_Server : "Client",
-                    FTPSErrorCodeHelper.GetSSLErrorReason(e.ErrorCode)), MessageType.Warning);
+                    FtpsErrorCodeHelper.GetSslErrorReason(e.ErrorCode)), MessageType.Warning);
         }
 
         void OnConnectionMessage(object Sender, ConnectionMessageEventArgs e)

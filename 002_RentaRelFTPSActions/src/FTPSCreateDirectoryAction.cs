@@ -26,7 +26,7 @@ namespace RentaRel.FTPS.Actions
             get { return "FTPS Create Directory"; }
         }
 
-        public override bool OnExecute(RentaRel.FTPS.Utilities.FTPSObject ConnectionObject)
+        public override bool OnExecute(FTPSObject ConnectionObject)
         {
             // Validation checks the unexpanded value, so this also catches a property reference
             // that expands to an empty string.

@@ -138,11 +138,11 @@ namespace RentaRel.FTPS.Actions
             }
 
 
-            // Make sure we have some files to download
+            // An empty listing counts as success unless FailIfZeroFiles is set.
             if (_fileList.Count == 0)
             {
                 SendMessage("No files to download");
-                return false;
+                return !FailIfZeroFiles;
             }
 
             // We have progress values here so we can populate them

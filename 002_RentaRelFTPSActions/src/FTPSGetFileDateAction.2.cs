@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using SBSimpleFTPS;
-using SBUtils;
 using RentaRel.CustomActionApi;
 using RentaRel.FTPS.Actions;
 
@@ -195,7 +194,7 @@ namespace RentaRel.FTPS.Actions
                         Context.SetVariable(this.OutputVariable, fileDate.ToString());
                         break;
                 }
-                this.SendMessage("File size saved to variable '{0}'", OutputVariable);
+                this.SendMessage("File date saved to variable '{0}'", OutputVariable);
             }
             catch (Exception e)
             {
