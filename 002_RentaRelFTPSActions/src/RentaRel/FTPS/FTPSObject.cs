@@ -313,8 +313,8 @@ namespace RentaRel.FTPS
         #region Transfers
 
         /// <summary>
-        /// Lists a directory, or the entries a path or mask names. Parsed, the entries go to
-        /// DirectoryListing; raw, each LIST line is raised through MessageSent.
+        /// Lists a directory, or the entries a path or mask names. Parsed, the LIST lines' entries go
+        /// to DirectoryListing; raw, each line is raised through MessageSent.
         /// </summary>
         public void GetDirectoryList(bool Parsed, string Path = null)
         {
@@ -322,21 +322,14 @@ namespace RentaRel.FTPS
             DirectoryListing = new List<TSBFTPFileInfo>();
             foreach (FtpListItem item in items)
             {
-                if (!Parsed)
+                TSBFTPFileInfo info = null;
+                if (Parsed)
                 {
-                    if (MessageSent != null)
-                        MessageSent(this, new MessageSentEventArgs(item.Input));
-                    continue;
+                    TElSimpleFTPSClient.ParseFileListEntry(item.Input, ref info);
+                    DirectoryListing.Add(info);
                 }
-                DirectoryListing.Add(new TSBFTPFileInfo
-                {
-                    FileType = item.Type == FtpObjectType.Directory ? TSBFTPEntryType.Directory
-                        : item.Type == FtpObjectType.File ? TSBFTPEntryType.File
-                        : item.Type == FtpObjectType.Link ? TSBFTPEntryType.SymbollicLink : TSBFTPEntryType.SpecialFile,
-                    FileName = item.Name,
-                    FileSize = item.Size,
-                    FileDate = item.Modified,
-                });
+                else if (MessageSent != null)
+                    MessageSent(this, new MessageSentEventArgs(item.Input));
             }
         }
 
@@ -349,22 +342,29 @@ namespace RentaRel.FTPS
             Run(() =>
             {
                 long total = _client.GetFileSize(FileName);
+                bool cancelled = false;
                 using (Stream source = _client.OpenRead(FileName, _client.Config.DownloadDataType))
                 {
                     byte[] buffer = new byte[65536];
                     long current = 0;
                     int read;
-                    while ((read = source.Read(buffer, 0, buffer.Length)) > 0)
+                    while (!cancelled && (read = source.Read(buffer, 0, buffer.Length)) > 0)
                     {
                         Destination.Write(buffer, 0, read);
                         current += read;
                         ProgressChangedEventArgs progress = new ProgressChangedEventArgs(current, Math.Max(total, current));
                         if (ProgressChanged != null)
                             ProgressChanged(this, progress);
-                        if (progress.Cancel)
-                            throw new FTPSOperationException("The transfer was cancelled.");
+                        cancelled = progress.Cancel;
                     }
                 }
+                // The transfer's closing reply follows the data; after OpenRead FluentFTP leaves it to
+                // the caller, and unread it would answer the next command.
+                FtpReply closing = _client.GetReply();
+                if (cancelled)
+                    throw new FTPSOperationException("The transfer was cancelled.");
+                if (!closing.Success)
+                    throw new FtpCommandException(closing);
             }, true);
         }
 
