@@ -8,32 +8,14 @@ using Xunit;
 namespace RentaRel.Tests
 {
     /// <summary>
-    /// The FTPS actions against ProFTPD (scripts/servers.sh). Each test works in a folder of its own
-    /// in the FTP root, which the tests reach on disk as well.
+    /// The FTPS actions against ProFTPD (scripts/servers.sh), each test in a folder of its own in the
+    /// FTP root.
     /// </summary>
-    public class FtpsTests
+    public class FtpsTests : ServerFolderTests
     {
-        private const string Root = "/tmp/rentarel-servers/ftp";
-        private readonly string _remote = "t-" + Guid.NewGuid().ToString("N").Substring(0, 8);
-        private readonly string _local = Directory.CreateTempSubdirectory("rentarel-ftps-").FullName;
-
         public FtpsTests()
+            : base("/tmp/rentarel-servers/ftp")
         {
-            Directory.CreateDirectory(OnServer(""));
-            File.SetUnixFileMode(OnServer(""), (UnixFileMode)0x1FF);
-        }
-
-        private string OnServer(string path)
-        {
-            return Path.Combine(Root, _remote, path);
-        }
-
-        private string PutFile(string path, string text)
-        {
-            Directory.CreateDirectory(Path.GetDirectoryName(OnServer(path)));
-            File.WriteAllText(OnServer(path), text);
-            File.SetUnixFileMode(OnServer(path), (UnixFileMode)0x1B6);
-            return "/" + _remote + "/" + path;
         }
 
         private static object Connect(params (string Name, object Value)[] changes)
@@ -64,11 +46,6 @@ namespace RentaRel.Tests
             for (int i = 0; i < pairs.Length; i += 2)
                 properties[(string)pairs[i]] = pairs[i + 1];
             return new { action = "RentaRel.FTPS.Actions." + action, properties };
-        }
-
-        private static ProjectRunner Run(params object[] actions)
-        {
-            return ProjectRunner.Run(new { actions });
         }
 
         #region Connection

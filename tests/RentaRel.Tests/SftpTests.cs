@@ -8,32 +8,16 @@ using Xunit;
 namespace RentaRel.Tests
 {
     /// <summary>
-    /// The SFTP actions against sshd (scripts/servers.sh). Each test works in a folder of its own in
-    /// the SFTP user's home, which the tests reach on disk as well.
+    /// The SFTP actions against sshd (scripts/servers.sh), each test in a folder of its own in the SFTP
+    /// user's home.
     /// </summary>
-    public class SftpTests
+    public class SftpTests : ServerFolderTests
     {
         private const string Servers = "/tmp/rentarel-servers";
-        private readonly string _remote = "t-" + Guid.NewGuid().ToString("N").Substring(0, 8);
-        private readonly string _local = Directory.CreateTempSubdirectory("rentarel-sftp-").FullName;
 
         public SftpTests()
+            : base(Servers + "/home")
         {
-            Directory.CreateDirectory(OnServer(""));
-            File.SetUnixFileMode(OnServer(""), (UnixFileMode)0x1FF);
-        }
-
-        private string OnServer(string path)
-        {
-            return Path.Combine(Servers, "home", _remote, path);
-        }
-
-        private string PutFile(string path, string text)
-        {
-            Directory.CreateDirectory(Path.GetDirectoryName(OnServer(path)));
-            File.WriteAllText(OnServer(path), text);
-            File.SetUnixFileMode(OnServer(path), (UnixFileMode)0x1B6);
-            return _remote + "/" + path;
         }
 
         private static string ServerKey(string file)
@@ -65,11 +49,6 @@ namespace RentaRel.Tests
             for (int i = 0; i < pairs.Length; i += 2)
                 properties[(string)pairs[i]] = pairs[i + 1];
             return new { action = "RentaRel.SFTP." + action, properties };
-        }
-
-        private static ProjectRunner Run(params object[] actions)
-        {
-            return ProjectRunner.Run(new { actions });
         }
 
         [Fact]
