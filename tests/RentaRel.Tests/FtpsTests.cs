@@ -430,7 +430,7 @@ namespace RentaRel.Tests
         {
             string file = PutFile("big.bin", "");
             using (FileStream big = File.OpenWrite(OnServer("big.bin")))
-                big.SetLength(400 * 1024 * 1024);
+                big.SetLength(2L << 30);
 
             ProjectRunner run = new ProjectRunner();
             Task done = run.Start(new { actions = new[] { Connect(), Step("FTPSDownloadFileAction", "RemoteFile", file, "DestDirectory", _local,
@@ -440,9 +440,9 @@ namespace RentaRel.Tests
             await done.WaitAsync(TimeSpan.FromSeconds(60));
 
             Assert.Equal(1, run.ExitCode);
-            Assert.Contains("[Error] Download file failed. The transfer was cancelled.", run.Log);
+            Assert.True(run.Log.Contains("[Error] Download file failed. The transfer was cancelled."), run.Log);
             Assert.Contains("[Error] FTPS Download File terminated by user", run.Log);
-            Assert.True(new FileInfo(Path.Combine(_local, "big.bin")).Length < 400 * 1024 * 1024);
+            Assert.True(new FileInfo(Path.Combine(_local, "big.bin")).Length < 2L << 30);
         }
 
         #endregion

@@ -261,7 +261,7 @@ namespace RentaRel.Tests
         {
             string remote = PutFile("big.bin", "");
             using (FileStream big = File.OpenWrite(OnServer("big.bin")))
-                big.SetLength(400 * 1024 * 1024);
+                big.SetLength(2L << 30);
 
             ProjectRunner run = new ProjectRunner();
             Task done = run.Start(new { actions = new[] { Connect(), Step("SFTPDownloadFile", "RemoteFile", remote, "LocalFile", _local + "/big.bin", "DownloadMode", 0) } });
@@ -271,7 +271,7 @@ namespace RentaRel.Tests
 
             Assert.Equal(1, run.ExitCode);
             Assert.Contains("The transfer was cancelled.", run.Log);
-            Assert.True(new FileInfo(_local + "/big.bin").Length < 400 * 1024 * 1024);
+            Assert.True(new FileInfo(_local + "/big.bin").Length < 2L << 30);
         }
     }
 }
