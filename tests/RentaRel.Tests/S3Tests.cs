@@ -56,14 +56,32 @@ namespace RentaRel.Tests
 
             Assert.Equal(0, run.ExitCode);
             Assert.Contains("[Success] Upload of [" + file + "] to bucket [" + _bucket + "] as [up/file.bin]", run.Log);
+            await AssertUploaded(file);
+            GetACLResponse acl = await Client.GetACLAsync(new GetACLRequest { BucketName = _bucket, Key = "up/file.bin" });
+            Assert.Contains(acl.AccessControlList.Grants, g => g.Grantee.URI == "http://acs.amazonaws.com/groups/global/AllUsers" && g.Permission == S3Permission.READ);
+        }
+
+        private async Task AssertUploaded(string file)
+        {
             using (GetObjectResponse uploaded = await Client.GetObjectAsync(_bucket, "up/file.bin"))
             using (MemoryStream bytes = new MemoryStream())
             {
                 await uploaded.ResponseStream.CopyToAsync(bytes);
                 Assert.Equal(File.ReadAllBytes(file), bytes.ToArray());
             }
-            GetObjectAclResponse acl = await Client.GetObjectAclAsync(new GetObjectAclRequest { BucketName = _bucket, Key = "up/file.bin" });
-            Assert.Contains(acl.Grants, g => g.Grantee.URI == "http://acs.amazonaws.com/groups/global/AllUsers" && g.Permission == S3Permission.READ);
+        }
+
+        [Fact]
+        public async Task NoAclUploadsWithoutACannedAcl()
+        {
+            // moto refuses an x-amz-acl header it doesn't know, so "NoACL" must leave the header out.
+            Dictionary<string, object> properties = Properties(TempFile(3000));
+            properties["CannedACL"] = "NoACL";
+
+            ProjectRunner run = ProjectRunner.Run(Project(properties));
+
+            Assert.Equal(0, run.ExitCode);
+            await AssertUploaded((string)properties["FilePath"]);
         }
 
         [Fact]
