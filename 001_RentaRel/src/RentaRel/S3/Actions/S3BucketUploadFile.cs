@@ -31,8 +31,7 @@ namespace RentaRel.S3.Actions
 
 		private void S3BucketDownloadDirectory_OnTerminate(object sender, EventArgs e)
 		{
-			if (_cancellationTokenSource != null)
-				_cancellationTokenSource.Cancel();
+			_cancellationTokenSource?.Cancel();
 		}
 
 		#region Action properties
@@ -109,7 +108,7 @@ namespace RentaRel.S3.Actions
 				return false;
 			}
 
-			var client = new AmazonS3Client(credentials, config);
+			using var client = new AmazonS3Client(credentials, config);
 
 			var request = new TransferUtilityUploadRequest()
 			{
@@ -221,10 +220,11 @@ namespace RentaRel.S3.Actions
 						}
 					}
 
-					// Cleared after disposal so a late terminate sees null and does not cancel a
+					// Cleared before disposal so a late terminate sees null and does not cancel a
 					// disposed source.
-					_cancellationTokenSource.Dispose();
+					var cancellationTokenSource = _cancellationTokenSource;
 					_cancellationTokenSource = null;
+					cancellationTokenSource.Dispose();
 				}
 			}
 
