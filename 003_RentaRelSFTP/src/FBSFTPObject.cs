@@ -55,7 +55,7 @@ namespace RentaRel.SFTP
 
 		/// <summary>
 		/// The server's public key as "algorithm base64", as in its .pub file; a trailing comment is
-		/// ignored. Empty accepts any key.
+		/// ignored. Empty refuses every key when the key is checked.
 		/// </summary>
 		public string ExpectedServerKey { get; set; }
 
@@ -181,7 +181,7 @@ namespace RentaRel.SFTP
 		{
 			if (e != null)
 				ReceivedServerKey = e.HostKeyName + " " + Convert.ToBase64String(e.HostKey);
-			if (!checkServerKey || String.IsNullOrWhiteSpace(ExpectedServerKey))
+			if (!checkServerKey)
 				return true;
 			string[] expected = ExpectedServerKey.Split((char[])null, StringSplitOptions.RemoveEmptyEntries);
 			return expected.Length >= 2 && ReceivedServerKey == expected[0] + " " + expected[1];

@@ -128,7 +128,9 @@ namespace RentaRel.SFTP
 			// the shared object are not logged by this action.
 			try
 			{
-				ConnectObject.Connect(true);
+				// Only caching may take an unknown server's key; with neither a key nor caching the
+				// server is refused before the credentials are sent.
+				ConnectObject.Connect(!String.IsNullOrEmpty(ConnectObject.ExpectedServerKey) || !(bool)GetProperty("CachePublicKey"));
 			}
 			catch (FBSFTPOperationException soe)
 			{
@@ -150,6 +152,8 @@ namespace RentaRel.SFTP
 			else if ((bool)GetProperty("CachePublicKey"))
 			{
 				this.SetProperty("ServerPublicKey", ConnectObject.ReceivedServerKey);
+				// Reconnects check the server against the cached key.
+				ConnectObject.ExpectedServerKey = ConnectObject.ReceivedServerKey;
 				this.Context.SendLogMessage("Server public key cached: " + ConnectObject.ReceivedServerKey, StatusType.stInformation);
 			}
 			else

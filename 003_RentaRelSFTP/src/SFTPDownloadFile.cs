@@ -75,8 +75,7 @@ namespace RentaRel.SFTP
 		/// </summary>
 		protected override void OnBeforeExecute()
 		{
-			// _mode is not cleared here, so the DownloadMode read on the first run is reused by
-			// later runs of this instance.
+			this._mode = null;
 			this._remoteFile = null;
 			this._localFile = null;
 		}

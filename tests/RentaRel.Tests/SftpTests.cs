@@ -30,7 +30,7 @@ namespace RentaRel.Tests
             Dictionary<string, object> properties = new Dictionary<string, object>
             {
                 ["ConnectionName"] = "sftp", ["Hostname"] = "127.0.0.1", ["Port"] = 2222, ["Username"] = "rentarel",
-                ["Token"] = "rentarel-secret", ["Password"] = "", ["PrivateKeyFile"] = "", ["ServerPublicKey"] = "", ["CachePublicKey"] = false,
+                ["Token"] = "rentarel-secret", ["Password"] = "", ["PrivateKeyFile"] = "", ["ServerPublicKey"] = ServerKey("ssh_host_ed25519_key.pub"), ["CachePublicKey"] = false,
                 ["SocketTimeout"] = 10000, ["MaintainTimestamp"] = false, ["KeepAlive"] = false, ["KeepAlivePeriod"] = 0, ["ForceSFTP4OrHigher"] = false,
                 ["AllowSFTPProtocol1"] = false, ["AllowSFTPProtocol2"] = false, ["AllowSFTPProtocol3"] = false,
                 ["AllowSFTPProtocol4"] = false, ["AllowSFTPProtocol5"] = false, ["AllowSFTPProtocol6"] = false,
@@ -54,7 +54,9 @@ namespace RentaRel.Tests
         [Fact]
         public void ConnectsWithAPasswordAndCachesTheServerKey()
         {
-            ProjectRunner run = Run(Connect(("CachePublicKey", true)));
+            // The home directory is read over a second session, which checks the server against the cached key.
+            ProjectRunner run = Run(Connect(("ServerPublicKey", ""), ("CachePublicKey", true)),
+                Step("SFTPGetHomeDirectory", "Username", "rentarel", "UseLongPath", false, "HomeDirPath", "Home"));
 
             Assert.Equal(0, run.ExitCode);
             Assert.Contains("[Property] ServerPublicKey = " + ServerKey("ssh_host_ed25519_key.pub") + " (String)", run.Log);
@@ -67,11 +69,14 @@ namespace RentaRel.Tests
             string key = Path.Combine(Servers, "id_ed25519");
             ProjectRunner accepted = Run(Connect(("Token", ""), ("PrivateKeyFile", key), ("ServerPublicKey", ServerKey("ssh_host_ed25519_key.pub") + " host")));
             ProjectRunner refused = Run(Connect(("Token", ""), ("PrivateKeyFile", key), ("ServerPublicKey", ServerKey("id_ed25519.pub"))));
+            ProjectRunner unknown = Run(Connect(("ServerPublicKey", "")));
 
             Assert.Equal(0, accepted.ExitCode);
             Assert.Contains("[Information] Server Public Key validated", accepted.Log);
             Assert.Equal(1, refused.ExitCode);
             Assert.Contains("[Error] The server's public key '" + ServerKey("ssh_host_ed25519_key.pub") + "' is not the expected key", refused.Log);
+            Assert.Equal(1, unknown.ExitCode);
+            Assert.Contains("[Error] The server's public key '" + ServerKey("ssh_host_ed25519_key.pub") + "' is not the expected key ''.", unknown.Log);
         }
 
         [Fact]
