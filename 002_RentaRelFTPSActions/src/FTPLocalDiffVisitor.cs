@@ -43,9 +43,8 @@ namespace RentaRel.FTPS.Actions
         protected override List<string> GetSortedFolderContents(string target)
         {
             var dirInfo = _fileSystem.DirectoryInfo.New(target.EnsureLast(GetDirSep()));
-            // The default string ordering is culture-sensitive, while the base merge walk compares
-            // with InvariantCulture.
-            return dirInfo.GetFileSystemInfos().Select(info => info.Name).OrderBy(item => item).ToList();
+            // Ordered as the base merge walk compares, with InvariantCulture.
+            return dirInfo.GetFileSystemInfos().Select(info => info.Name).OrderBy(item => item, StringComparer.InvariantCulture).ToList();
         }
 
         protected override TreeNode<FTPItem> CreateOrphanNode(string target, string name)
@@ -82,7 +81,7 @@ namespace RentaRel.FTPS.Actions
 
             // This lists the contents of the orphan folder. The "." and ".." skip guards against
             // listings that include them.
-            var files = targetPath.GetFileSystemInfos(newTarget);
+            var files = _fileSystem.DirectoryInfo.New(newTarget).GetFileSystemInfos();
             foreach (var file in files)
             {
                 //Don't send these invisable items
@@ -127,9 +126,8 @@ namespace RentaRel.FTPS.Actions
 
             if (!files.Any())
             {
-                // This is a one-tick-before-zero value, which fails the DateTime range check and
-                // throws.
-                return new DateTime(-1);
+                // The earliest date, which differs from any real file's date.
+                return DateTime.MinValue;
             }
                     
             return files[0].LastWriteTime;

@@ -393,10 +393,8 @@ namespace RentaRel.FTPS.Actions
             get
             {
                 string pass = String.Empty;
-                // With the global proxy, this reads the same "GlobalToken" key that the global
-                // server password reads.
                 if (UseGlobalProxy)
-                    pass = FTPSOptionsHelper.GetStringProperty(Context, "GlobalToken");
+                    pass = FTPSOptionsHelper.GetStringProperty(Context, "GlobalProxyToken");
                 else
                     pass = GetString(Property_ProxyToken);
                 pass = Context.DecryptString(pass);
@@ -445,10 +443,6 @@ namespace RentaRel.FTPS.Actions
             }
         }
 
-        /// <summary>
-        /// The speed limit values and units are read by these properties, but Execute never passes
-        /// them to the connection object.
-        /// </summary>
         private bool UseIncomingLimit
         {
             get
@@ -560,7 +554,8 @@ namespace RentaRel.FTPS.Actions
                 return false;
             // Hooked before the settings are copied, because the property getters below can throw,
             // for example on a bad compression level or proxy type. The finally block that unhooks
-            // it only covers the code after the settings.
+            // it only covers the code after the settings, so a hook left by such a run goes first.
+            _connectionObject.ConnectionMessage -= OnConnectionMessage;
             _connectionObject.ConnectionMessage += OnConnectionMessage;
             _connectionObject.Server = Server;
             _connectionObject.Port = Port;
@@ -596,6 +591,11 @@ namespace RentaRel.FTPS.Actions
                 _connectionObject.ProxyPassword = ProxyPassword;
                 _connectionObject.ProxyType = ProxyType;
             }
+            // A limit's value and unit are read only when the limit is on.
+            _connectionObject.IncomingSpeedLimit =
+                UseIncomingLimit ? IncomingLimit * (IncomingUnit == SizeUnit.Megabytes ? 1048576L : 1024L) : 0;
+            _connectionObject.OutgoingSpeedLimit =
+                UseOutgoingLimit ? OutgoingLimit * (OutgoingUnit == SizeUnit.Megabytes ? 1048576L : 1024L) : 0;
             // The handlers are hooked only for the length of Connect and removed in finally.
             // Events raised after Connect, during later actions, no longer reach this action's
             // log.

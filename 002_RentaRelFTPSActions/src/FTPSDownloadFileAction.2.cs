@@ -223,8 +223,8 @@ namespace RentaRel.FTPS.Actions
             // after 10 s gives 500,000.
             double speed = current/downloadTime.TotalSeconds;
             
-            //calculate percentage complete
-            int percentage = Convert.ToInt32(Math.Round(((double)current/total)*100, MidpointRounding.AwayFromZero));
+            //calculate percentage complete; an unknown total of zero shows as 0
+            int percentage = total == 0 ? 0 : Convert.ToInt32(Math.Round(((double)current/total)*100, MidpointRounding.AwayFromZero));
 
             //get speed as string
             SpeedItem speedItem = new SpeedItem(speed);

@@ -167,8 +167,8 @@ namespace RentaRel.FTPS.Actions
             // gives 1,250,000 B/s.
             var SpeedAsDouble = Received / Time.TotalSeconds;
 
-            // Calculate the page progress
-            var PercentDouble = (Convert.ToDouble(Received) / Convert.ToDouble(Total)) * 100;
+            // Calculate the page progress; an unknown total of zero shows as 0 percent
+            var PercentDouble = Total == 0 ? 0 : (Convert.ToDouble(Received) / Convert.ToDouble(Total)) * 100;
 
             // We need to round it off as double.ToString() doesn't round
             PercentDouble = Math.Round(PercentDouble, MidpointRounding.AwayFromZero);

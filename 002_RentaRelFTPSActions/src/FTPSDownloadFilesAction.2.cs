@@ -173,12 +173,12 @@ namespace RentaRel.FTPS.Actions
             }
             catch (EElFTPSUnacceptedReplyError)
             {
-                SendMessage(String.Format("Unable to get file list for remote directory '{0}'. {1}", RemoteDir, connectionObject.GetLastReply()), MessageType.Error);
+                SendMessage(String.Format("Unable to get file list for remote directory '{0}'. {1}", remoteDir, connectionObject.GetLastReply()), MessageType.Error);
                 return false;
             }
             catch (Exception ex)
             {
-                SendMessage(String.Format("Unable to get file list for remote directory '{0}'. {1}", RemoteDir, ex.Message), MessageType.Error);
+                SendMessage(String.Format("Unable to get file list for remote directory '{0}'. {1}", remoteDir, ex.Message), MessageType.Error);
                 return false;
             }
 
@@ -198,6 +198,7 @@ namespace RentaRel.FTPS.Actions
                 //check to see if this file should be excluded
                 if (ExcludeItem(item.Name) == true)
                 {
+                    this._totalDownloadSize -= item.Size;
                     continue;
                 }
 
@@ -331,8 +332,8 @@ namespace RentaRel.FTPS.Actions
             TimeSpan downloadTime = (DateTime.Now - _downloadStart);
             double speed = currentBytesDownloaded / downloadTime.TotalSeconds;
 
-            //calculate percentage complete
-            int percentage = Convert.ToInt32(Math.Round(((double)currentBytesDownloaded / _totalDownloadSize) * 100, MidpointRounding.AwayFromZero));
+            //calculate percentage complete; a total of zero shows as 0
+            int percentage = _totalDownloadSize == 0 ? 0 : Convert.ToInt32(Math.Round(((double)currentBytesDownloaded / _totalDownloadSize) * 100, MidpointRounding.AwayFromZero));
 
             //get speed as string
             SpeedItem speedItem = new SpeedItem(speed);

@@ -126,14 +126,12 @@ namespace RentaRel.FTPS.Actions
             }
             catch (EElFTPSUnacceptedReplyError)
             {
-                // These messages show RemoteDir, which is empty when the current directory was
-                // listed, rather than DownloadDir.
-                SendMessage(String.Format("Unable to get file list for remote directory '{0}'. {1}", RemoteDir, ConnectionObject.GetLastReply()), MessageType.mtError);
+                SendMessage(String.Format("Unable to get file list for remote directory '{0}'. {1}", DownloadDir, ConnectionObject.GetLastReply()), MessageType.mtError);
                 return false;
             }
             catch (Exception e)
             {
-                SendMessage(String.Format("Unable to get file list for remote directory '{0}'. {1}", RemoteDir, e.Message), MessageType.mtError);
+                SendMessage(String.Format("Unable to get file list for remote directory '{0}'. {1}", DownloadDir, e.Message), MessageType.mtError);
                 return false;
             }
 
@@ -152,9 +150,9 @@ namespace RentaRel.FTPS.Actions
             // Loop and download
             foreach (DownloadItem File in _fileList)
             {
-                // Files excluded by FileSpec still count in _totalDownloadSize, so the percentage
-                // can stay below 100.
-                if (ExcludeItem(File.Name)) { continue; }
+                // Files excluded by FileSpec leave _totalDownloadSize, so the percentage can reach
+                // 100.
+                if (ExcludeItem(File.Name)) { _totalDownloadSize -= File.Size; continue; }
 
                 // DownloadDir was formatted as a directory, so plain concatenation gives a valid
                 // remote path.
@@ -269,9 +267,8 @@ namespace RentaRel.FTPS.Actions
             // Overall average, for example a 2 MB finished file plus 1 MB of the current file
             // after 3 s gives about 1 MB/s.
             var SpeedAsDouble = Received / Time.TotalSeconds;
-            // With a total of zero, as when every listed file is empty, the result is NaN or
-            // infinity.
-            var PercentDouble = (Convert.ToDouble(Received) / Convert.ToDouble(_totalDownloadSize)) * 100;
+            // A total of zero, as when every listed file is empty, shows as 0 percent.
+            var PercentDouble = _totalDownloadSize == 0 ? 0 : (Convert.ToDouble(Received) / Convert.ToDouble(_totalDownloadSize)) * 100;
 
             // We need to round it off as double.ToString() doesn't round
             PercentDouble = Math.Round(PercentDouble, MidpointRounding.AwayFromZero);

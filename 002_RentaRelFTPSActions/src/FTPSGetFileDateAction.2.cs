@@ -100,7 +100,10 @@ namespace RentaRel.FTPS.Actions
             // is given.
             if (!string.IsNullOrEmpty(this.OutputVariable))
             {
-                this.SetVariableValue(fileDate);
+                if (!this.SetVariableValue(fileDate))
+                {
+                    return false;
+                }
             }
             else
             {
@@ -140,10 +143,9 @@ namespace RentaRel.FTPS.Actions
             }
         }
         /// <summary>
-        /// Failures while setting the variable are logged but not rethrown, so the action still
-        /// reports success.
+        /// Failures while setting the variable are logged and give false, which fails the action.
         /// </summary>
-        private void SetVariableValue(DateTime fileDate)
+        private bool SetVariableValue(DateTime fileDate)
         {
             try
             {
@@ -195,10 +197,12 @@ namespace RentaRel.FTPS.Actions
                         break;
                 }
                 this.SendMessage("File date saved to variable '{0}'", OutputVariable);
+                return true;
             }
             catch (Exception e)
             {
                 this.SendMessage("Failed to set output variable. " + e.Message, MessageType.Error);
+                return false;
             }
         }
 

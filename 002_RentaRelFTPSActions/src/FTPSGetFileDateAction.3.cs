@@ -118,7 +118,10 @@ namespace RentaRel.FTPS.Actions
             //send output either to the log view or an output variable
             if (!String.IsNullOrEmpty(OutputVariable))
             {
-                this.SetVariableValue(fileDate);
+                if (!this.SetVariableValue(fileDate))
+                {
+                    return false;
+                }
             }
             else
             {
@@ -166,7 +169,7 @@ namespace RentaRel.FTPS.Actions
         /// Sets the value of an environment variable
         /// </summary>
         /// <param name="fileDate">The file date</param>
-        private void SetVariableValue(DateTime fileDate)
+        private bool SetVariableValue(DateTime fileDate)
         {
             try
             {
@@ -207,12 +210,13 @@ namespace RentaRel.FTPS.Actions
 
                 // This message says "size" although the value stored is a date.
                 SendMessage("File size saved to variable '{0}'", OutputVariable);
+                return true;
             }
             catch (Exception ex)
             {
-                // A failure to set the variable is only logged, and OnExecute still reports
-                // success.
+                // A failure to set the variable is logged and fails the action.
                 SendMessage("Failed to set output variable. " + ex.Message, MessageType.Error);
+                return false;
             }
         }
 

@@ -102,7 +102,7 @@ namespace RentaRel.FTPS.Actions
 
             this.SendMessage("File size for '{0}' is {1}", RemoteFile, output);
             
-            // A failed variable save is logged as an error but the action still returns true.
+            // A failed variable save is logged as an error and fails the action.
             if (!string.IsNullOrEmpty(OutputVariable))
             {
                 try
@@ -113,6 +113,7 @@ namespace RentaRel.FTPS.Actions
                 catch (Exception e)
                 {
                     this.SendMessage("Unable to save file size to variable. " + e.Message, MessageType.Error);
+                    return false;
                 }
             }
 

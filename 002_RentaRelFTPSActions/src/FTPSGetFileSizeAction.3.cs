@@ -131,8 +131,9 @@ namespace RentaRel.FTPS.Actions
                 }
                 catch (Exception ex)
                 {
-                    // A failure to set the variable is logged, but the action still returns true.
+                    // A failure to set the variable is logged and fails the action.
                     SendMessage("Unable to save file size to variable. " + ex.Message, MessageType.Error);
+                    return false;
                 }
             }
 

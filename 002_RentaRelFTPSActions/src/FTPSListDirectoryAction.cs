@@ -153,6 +153,7 @@ namespace RentaRel.FTPS.Actions
                 catch (Exception e)
                 {
                     SendMessage(String.Format("Failed to save directory listing to variable '{0}' {1}", OutputVariable, e.Message), MessageType.Error);
+                    return false;
                 }
             }
             SendMessage("Directory Listing Successfull", MessageType.Status);

@@ -91,7 +91,7 @@ namespace RentaRel.FTPS.Actions
             _pathToRemoteFile =
                 (_pathToRemoteFile.EnsureLast(RemotePathSeperator) + newData.Name).EnsureLastNot(RemotePathSeperator);
             _pathToLocalFile =
-                (_pathToLocalFile.EnsureLast(RemotePathSeperator) + newData.Name).EnsureLastNot(LocalPathSeperator);
+                (_pathToLocalFile.EnsureLast(LocalPathSeperator) + newData.Name).EnsureLastNot(LocalPathSeperator);
             return true;
         }
 

@@ -4,6 +4,7 @@ using System.Globalization;
 using System.IO;
 using RentaRel.CustomActionApi;
 using RentaRel.CustomActionApi.Interop;
+using RentaRel.FTPS.Utilities;
 
 namespace RentaRel.FTPS.Actions
 {
@@ -92,7 +93,10 @@ namespace RentaRel.FTPS.Actions
             DateTime fileDate = _fileInfoList[0].FileDate;
 
             if (!string.IsNullOrEmpty(OutputVariable))
-                SetVariableValue(fileDate);
+            {
+                if (!SetVariableValue(fileDate))
+                    return false;
+            }
             else
                 LogFileDate(fileDate);
 
@@ -113,13 +117,12 @@ namespace RentaRel.FTPS.Actions
         private void GetFileInfo(FTPSObject connectionObject)
         {
             //Get the filename:
-            var filename = Path.GetFileName(RemoteFile);
+            var filename = FTPSCommon.ExtractRemoteFileName(RemoteFile);
 
             //Get the directory:     
-            //Returns a string containing the directory's path, or null if path 
-            //specifies a root directory. Returns Empty if path does not contain 
-            //directory information. 
-            var directoryName = Path.GetDirectoryName(RemoteFile);
+            //Returns the remote directory's path with its trailing "/", so "/a.txt" gives 
+            //"/". Returns Empty if path does not contain directory information. 
+            var directoryName = FTPSCommon.ExtractRemoteFilePath(RemoteFile, true);
 
             //Get the file details:
             var infoList = connectionObject.GetDirectoryListing_SBFTP(directoryName, filename);
@@ -134,7 +137,7 @@ namespace RentaRel.FTPS.Actions
             }
         }
 
-        private void SetVariableValue(DateTime fileDate)
+        private bool SetVariableValue(DateTime fileDate)
         {
             try
             {
@@ -171,10 +174,12 @@ namespace RentaRel.FTPS.Actions
                         break;
                 }
                 SendMessage("File date saved to variable '{0}'", OutputVariable);
+                return true;
             }
             catch (Exception ex)
             {
                 SendMessage("Failed to set output variable. " + ex.Message, MessageType.Error);
+                return false;
             }
         }
 

@@ -79,6 +79,7 @@ namespace RentaRel.FTPS.Actions
                 catch ( Exception ex )
                 {
                     SendMessage("Unable to save file size to variable. " + ex.Message, MessageType.Error);
+                    return false;
                 }
             }
             
@@ -99,13 +100,12 @@ namespace RentaRel.FTPS.Actions
         private void GetFileInfo(FTPSObject connectionObject)
         {
             //Get the filename:
-            var filename = Path.GetFileName(RemoteFile);
+            var filename = FTPSCommon.ExtractRemoteFileName(RemoteFile);
 
             //Get the directory:     
-            //Returns a string containing the directory's path, or null if path 
-            //specifies a root directory. Returns Empty if path does not contain 
-            //directory information. 
-            var directoryName = Path.GetDirectoryName(RemoteFile);
+            //Returns the remote directory's path with its trailing "/", so "/a.txt" gives 
+            //"/". Returns Empty if path does not contain directory information. 
+            var directoryName = FTPSCommon.ExtractRemoteFilePath(RemoteFile, true);
 
             //Get the file details:
             var infoList = connectionObject.GetDirectoryListing_SBFTP(directoryName, filename); 

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Threading.Tasks;
@@ -28,6 +29,7 @@ namespace RentaRel.Tests
                 ["AsciiTransferMode"] = false, ["AllowSelfSigned"] = true, ["AllowSSL2"] = false, ["AllowSSL3"] = false, ["AllowTLS1"] = false,
                 ["AllowTLS11"] = false, ["AllowTLS12"] = true, ["UseCompression"] = false, ["CompressionLevel"] = 6, ["ListenTimeout"] = 0,
                 ["SocketTimeout"] = 10000, ["TransferTimeout"] = 0, ["UseProxy"] = false,
+                ["LimitIncoming"] = false, ["LimitOutgoing"] = false,
             };
             foreach ((string name, object value) in changes)
                 properties[name] = value;
@@ -285,6 +287,19 @@ namespace RentaRel.Tests
             Assert.Equal("first", File.ReadAllText(Path.Combine(_local, "b.bin")));
             Assert.Equal(1, run.ExitCode);
             Assert.Contains("[Error] File '" + Path.Combine(_local, "b.bin") + "' already exists", run.Log);
+        }
+
+        [Fact]
+        public void DownloadKeepsToTheIncomingSpeedLimit()
+        {
+            string file = PutFile("a.bin", new string('x', 256 * 1024));
+            Stopwatch clock = Stopwatch.StartNew();
+
+            ProjectRunner run = Run(Connect(("LimitIncoming", true), ("IncomingValue", 100), ("IncomingUnit", "KB/s")),
+                Step("FTPSDownloadFileAction", "RemoteFile", file, "DestDirectory", _local, "SpecifyNewName", false, "NewName", "", "OverwriteExisting", false));
+
+            Assert.Equal(0, run.ExitCode);
+            Assert.True(clock.Elapsed >= TimeSpan.FromSeconds(2.5), "256 KB at 100 KB/s took " + clock.Elapsed);
         }
 
         [Fact]

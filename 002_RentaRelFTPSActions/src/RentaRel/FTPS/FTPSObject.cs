@@ -1,11 +1,13 @@
 using System;
 using System.Collections.Generic;
+using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Net;
 using System.Net.Security;
 using System.Security.Authentication;
 using System.Security.Cryptography.X509Certificates;
+using System.Threading;
 using FluentFTP;
 using FluentFTP.Exceptions;
 using FluentFTP.Proxy.SyncProxy;
@@ -91,6 +93,13 @@ namespace RentaRel.FTPS
         public string ProxyPassword { get; set; }
         public FTPSProxyType ProxyType { get; set; }
 
+        /// <summary>
+        /// Bytes per second, 0 for none: downloads keep under the incoming limit, FluentFTP's uploads
+        /// under the outgoing one.
+        /// </summary>
+        public long IncomingSpeedLimit { get; set; }
+        public long OutgoingSpeedLimit { get; set; }
+
         #endregion
 
         /// <summary>
@@ -130,6 +139,7 @@ namespace RentaRel.FTPS
             config.DataConnectionEncryption = EncryptData;
             config.DataConnectionType = PassiveMode ? FtpDataConnectionType.AutoPassive : FtpDataConnectionType.AutoActive;
             config.DownloadDataType = BinaryTransfer ? FtpDataType.Binary : FtpDataType.ASCII;
+            config.UploadRateLimit = (uint)(OutgoingSpeedLimit / 1024);
             config.SslProtocols = TlsVersions();
             if (SocketTimeout > 0)
                 config.ConnectTimeout = config.ReadTimeout = config.WriteTimeout = SocketTimeout;
@@ -343,6 +353,7 @@ namespace RentaRel.FTPS
             {
                 long total = _client.GetFileSize(FileName);
                 bool cancelled = false;
+                Stopwatch clock = Stopwatch.StartNew();
                 using (Stream source = _client.OpenRead(FileName, _client.Config.DownloadDataType))
                 {
                     byte[] buffer = new byte[65536];
@@ -352,6 +363,9 @@ namespace RentaRel.FTPS
                     {
                         Destination.Write(buffer, 0, read);
                         current += read;
+                        // Waits until the bytes so far keep to the incoming limit.
+                        if (IncomingSpeedLimit > 0)
+                            Thread.Sleep((int)Math.Max(0, current * 1000 / IncomingSpeedLimit - clock.ElapsedMilliseconds));
                         ProgressChangedEventArgs progress = new ProgressChangedEventArgs(current, Math.Max(total, current));
                         if (ProgressChanged != null)
                             ProgressChanged(this, progress);
