@@ -202,18 +202,22 @@ namespace RentaRel.GuiAutomation.Core
                     // earlier that sit on this desktop. For example, with three Notepad instances
                     // started at t1 < t2 < t3, the one started at t3 gets cardinality 3.
                     Process[] matchingProcesses = Process.GetProcessesByName(_proc.ProcessName);
+                    DateTime startTime = _proc.StartTime;
 
                     foreach (Process proc in matchingProcesses) 
                     {
                         // StartTime throws InvalidOperationException for a process that has exited
-                        // between enumeration and this read. Such a process is skipped rather than
-                        // counted.
+                        // between enumeration and this read, and Win32Exception for one of another
+                        // user. Such a process is skipped rather than counted.
                         try {
-                            if (proc.StartTime < _proc.StartTime && WindowsUtils.ProcessIsOnMyDesktop(proc)) {
+                            if (proc.StartTime < startTime && WindowsUtils.ProcessIsOnMyDesktop(proc)) {
                                 ++cardinality;
                             }
                         }
                         catch (InvalidOperationException)
+                        {
+                        }
+                        catch (System.ComponentModel.Win32Exception)
                         {
                         }
                     }
@@ -546,7 +550,7 @@ namespace RentaRel.GuiAutomation.Core
         {
             // WaitForInputIdle cannot wait on the calling process itself, because its own message
             // loop is blocked. Pumping pending messages with DoEvents is used instead.
-            if(_proc.Equals(Process.GetCurrentProcess())) {
+            if(_proc.Id == Process.GetCurrentProcess().Id) {
                 // this process can't be idle
                 Application.DoEvents();
             }

@@ -17,9 +17,10 @@ namespace RentaRel.GuiAutomation.Core
     {
         internal static new bool CanWrapWindowHandle(IntPtr hWnd)
         {
-            // BS_RADIOBUTTON is tested as a bit mask, so any button style that sets this bit is
-            // treated as a radio button, not only an exact style value.
-            return (WindowsAPI.GetWindowStyle(hWnd) & WindowStyles.BS_RADIOBUTTON) != 0;
+            // The button type is the value in the style's low bits, not a flag: only the radio
+            // button types match, not a three-state check box or a group box that share its bit.
+            var buttonType = WindowsAPI.GetWindowStyle(hWnd) & WindowStyles.BS_TYPEMASK;
+            return buttonType == WindowStyles.BS_RADIOBUTTON || buttonType == WindowStyles.BS_AUTORADIOBUTTON;
         }
 
         /// <summary>

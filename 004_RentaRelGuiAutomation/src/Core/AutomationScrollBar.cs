@@ -89,8 +89,10 @@ namespace RentaRel.GuiAutomation.Core
                 ValidateObjectExistence();
                 SCROLLINFO scrollInfo = GetScrollInfo(ScrollInfoMask.SIF_RANGE | ScrollInfoMask.SIF_POS | ScrollInfoMask.SIF_PAGE);
                 // The percentage is taken over the reachable span nMax - nPage - nMin + 1. With
-                // nMin=0, nMax=99, nPage=10 and nPos=45, this gives 100*45/90 = 50. A span of 0
-                // makes the double division yield Infinity or NaN, whose cast to int is undefined.
+                // nMin=0, nMax=99, nPage=10 and nPos=45, this gives 100*45/90 = 50. When the page
+                // covers the range, the span is 0 or less and nothing scrolls, so this reads 0.
+                if (scrollInfo.nMax - (int)scrollInfo.nPage - scrollInfo.nMin + 1 <= 0)
+                    return 0;
                 return (int)Math.Round(((double)(100 * (scrollInfo.nPos - scrollInfo.nMin)) / (scrollInfo.nMax - (int)scrollInfo.nPage - scrollInfo.nMin + 1)));
             }
 

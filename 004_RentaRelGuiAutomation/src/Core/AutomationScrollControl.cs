@@ -77,8 +77,10 @@ namespace RentaRel.GuiAutomation.Core
                 var info = GetScrollInfo(ScrollWrapper.ScrollInfoMask.SIF_RANGE | ScrollWrapper.ScrollInfoMask.SIF_PAGE | ScrollWrapper.ScrollInfoMask.SIF_POS);
                 // The value is scaled over the reachable span nMin..(nMax - nPage), so the
                 // reachable end reads as 100. Example: min 0, max 100, page 10, pos 45 gives 50.
-                // If the span is zero, the double division gives an infinite or NaN value, and the
-                // cast to Int32 does not throw.
+                // When the page covers the range, the span is zero or less and nothing scrolls, so
+                // this reads 0.
+                if (info.nMax - info.nPage - info.nMin <= 0)
+                    return 0;
                 return (Int32)Math.Round((Double)(100 * (info.nPos - info.nMin)) / (Double)(info.nMax - info.nPage - info.nMin));
             }
             set

@@ -52,8 +52,8 @@ namespace RentaRel.GuiAutomation.Description
             var output = new StringBuilder();
             String variableName = null;
             // The variable is registered before the chain is walked, so the leaf's own hash code
-            // already maps to it during the walk.
-            if (leafNode.VariableFlag && localVariables != null)
+            // already maps to it during the walk. A leaf emitted again uses the variable it has.
+            if (leafNode.VariableFlag && localVariables != null && localVariables.GetVariable(leafNode.TargetObjectHashCode) == null)
             {
                 variableName = localVariables.CreateVariable(leafNode);
                 output.Append("var ");
@@ -129,9 +129,15 @@ namespace RentaRel.GuiAutomation.Description
                         
                         if (param is String)
                         {
+                            // Backslashes and quotes are escaped to keep the literal whole.
                             output.Append("\"");
-                            output.Append(param);
+                            output.Append(((String)param).Replace("\\", "\\\\").Replace("\"", "\\\""));
                             output.Append("\"");
+                        }
+                        else if (param is Boolean)
+                        {
+                            // Script booleans are lower case.
+                            output.Append((Boolean)param ? "true" : "false");
                         }
                         else if (param == null)
                         {
